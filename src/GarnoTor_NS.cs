@@ -1,0 +1,118 @@
+using System;
+using System.Net.Sockets;
+using System.Text;
+using Org.Mentalis.Network.ProxySocket;
+using System.Resources;
+
+namespace MsnClient.NotificationServer
+    {
+    /// <summary>
+    /// This class computes an encrypted challange that has been made for us by the Notification Server service
+    /// </summary>
+    public class GarnoTor_ChallangeGenarator
+        {
+        private const long FOUR_HARD_CODED_NUMBER = 242854337L;
+        private const long SECOND_HARD_CODED_NUMBER = 2147483647L;
+
+        public static string CreateChallengeResponse(string ClientID, string ProductID, string ChallengeData)
+            {
+            int[] key = new int[4];
+            string sHashInput = ChallengeData + ClientID;
+            string sHash = CreateMD5HexString(sHashInput);
+          
+            string keyHaxCalc = sHash;
+            
+            for (int i = 0; i < key.Length; i++) 
+                {
+                key[i] = Convert.ToInt32("0x" + HexSwap(keyHaxCalc.Substring(0, 8)),16);
+                key[i] = key[i] & 0x7fffffff;
+                keyHaxCalc = keyHaxCalc.Remove(0, 8);
+                }
+
+            string hexChallStr = ChallengeData + ProductID;
+            hexChallStr = hexChallStr.PadRight(hexChallStr.Length + (8 - (hexChallStr.Length % 8)), '0');    
+            int[] hexChall = new int[(hexChallStr.Length / 4)];
+
+            for(int i=0;i<hexChall.Length;i++)  
+                {
+                string sDumpit = hexChallStr.Substring(i * 4, 4);
+                string sDumped = "";
+                foreach(char r in sDumpit)
+                    {
+                    sDumped += string.Format("{0:x}", (int)r);
+                    }
+                        
+                sDumped = HexSwap(sDumped);
+                hexChall[i] = Convert.ToInt32("0x" + sDumped,16);
+                }
+
+            long high = 0;
+            long low = 0;
+
+            for (int i = 0; i < (hexChall.Length - 1); i += 2) 
+                {
+                long temp = hexChall[i];
+                temp = temp * FOUR_HARD_CODED_NUMBER % SECOND_HARD_CODED_NUMBER + high;
+                temp = (key[0]*temp+key[1]) % SECOND_HARD_CODED_NUMBER;
+                high = (hexChall[i+1] + temp) % SECOND_HARD_CODED_NUMBER;
+                high = (key[2]*high + key[3]) % SECOND_HARD_CODED_NUMBER;
+                low = low + high+temp;
+                }
+                
+            high = (high + key[1]) % SECOND_HARD_CODED_NUMBER;
+            keyHaxCalc = HexSwap(string.Format("{0:x}", high));
+            high = Convert.ToInt64("0x" + keyHaxCalc, 16);
+
+            low = (low + key[3]) % SECOND_HARD_CODED_NUMBER;
+            keyHaxCalc = HexSwap(string.Format("{0:x}", low));
+            low = Convert.ToInt64("0x" + keyHaxCalc, 16);
+
+            long key64 = (((high << 32)+low));
+            string returnResult = string.Empty;
+            returnResult = string.Format("{0:x}",
+                      (Convert.ToInt64(sHash.Substring(0, 16), 16) ^ key64)) +
+                      string.Format("{0:x}", (Convert.ToInt64(sHash.Substring(16, 16), 16) ^ key64));
+            return returnResult;
+            }
+
+        /// <summary>
+        /// Used to get the desired MD5 hash
+        /// </summary>
+        /// <param name="Input"></param>
+        /// <returns></returns>
+        private static string CreateMD5HexString(string Input)
+            {            
+            System.Security.Cryptography.MD5CryptoServiceProvider x = new System.Security.Cryptography.MD5CryptoServiceProvider();
+            byte[] bs = System.Text.Encoding.UTF8.GetBytes(Input);
+            bs = x.ComputeHash(bs);
+            System.Text.StringBuilder s = new System.Text.StringBuilder();
+            foreach (byte b in bs)
+                {
+                s.Append(b.ToString("x2").ToLower());
+                }
+            return s.ToString();
+            }
+
+        ///<summary>
+        /// Used to make a hexadecimal reverse swap - e.g. AABB => BBAA
+        ///</summary>
+        ///<param name="In"></param>
+        ///<returns></returns>
+        private static string HexSwap(string In)
+            {
+            string Result = string.Empty;
+            while (In.Length > 0) 
+                {
+                In = In.PadLeft(2,'0');
+                Result += In.Substring(In.Length - 2,2);
+                In = In.Remove(In.Length-2,2);
+                }
+            return Result;
+            }
+        [STAThread()]
+        private static void Main() 
+            {
+            Console.Out.WriteLine(GarnoTor_ChallangeGenarator.CreateChallengeResponse("CFHUR$52U_{VIX5T","PROD0101{0RM?UBW","25112399212607327262"));
+            }
+        }
+    }

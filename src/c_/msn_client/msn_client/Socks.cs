@@ -1,0 +1,9 @@
+namespace MsnClient.Utils
+{
+	public enum SocksProxyType
+	{
+		socks4 ,
+		socks5 , 
+		none 
+	}
+}
