@@ -60,18 +60,18 @@ namespace MsnClient.NotificationServer
                 }
                 
             high = (high + key[1]) % SECOND_HARD_CODED_NUMBER;
-            keyHaxCalc = HexSwap(string.Format("{0:x}", high));
+            keyHaxCalc = HexSwap(string.Format("{0:x8}", high));
             high = Convert.ToInt64("0x" + keyHaxCalc, 16);
 
             low = (low + key[3]) % SECOND_HARD_CODED_NUMBER;
-            keyHaxCalc = HexSwap(string.Format("{0:x}", low));
+            keyHaxCalc = HexSwap(string.Format("{0:x8}", low));
             low = Convert.ToInt64("0x" + keyHaxCalc, 16);
 
             long key64 = (((high << 32)+low));
             string returnResult = string.Empty;
-            returnResult = string.Format("{0:x}",
+            returnResult = string.Format("{0:x16}",
                       (Convert.ToInt64(sHash.Substring(0, 16), 16) ^ key64)) +
-                      string.Format("{0:x}", (Convert.ToInt64(sHash.Substring(16, 16), 16) ^ key64));
+                      string.Format("{0:x16}", (Convert.ToInt64(sHash.Substring(16, 16), 16) ^ key64));
             return returnResult;
             }
 

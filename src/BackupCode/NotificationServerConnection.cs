@@ -258,7 +258,7 @@ namespace MsnClient.NotificationServer
 		private const int PORT = 1863;
 
 
-		private const string SERVER ="messenger.hotmail.com";
+		private static readonly string SERVER = System.Configuration.ConfigurationSettings.AppSettings.Get("MessengerServer");
 
 		# endregion
 		

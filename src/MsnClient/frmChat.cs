@@ -6,7 +6,6 @@ using mshtml;
 using SHDocVw;
 using AxSHDocVw;
 using MsnClient.SwitchBoardServer;
-using MsnClient.MessageParser;
 using System.Configuration;
 using System.Net;
 

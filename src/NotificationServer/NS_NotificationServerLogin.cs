@@ -116,7 +116,7 @@ namespace MsnClient.NotificationServer
                     case "PRP": 
                         if (MessageSegments[1] == "MFN")
                         {
-                            FME.DisplayName_F = MessageSegments[2];
+                            FME.DisplayName_F = uuDecode(MessageSegments[2]);
                         }
                         break;
                     case "CHG": 
@@ -213,7 +213,7 @@ namespace MsnClient.NotificationServer
         {
             try
             {
-                HttpWebRequest webreq = FProxy.CreateWebRequest("https://nexus.passport.com/rdr/pprdr.asp");
+                HttpWebRequest webreq = FProxy.CreateWebRequest(System.Configuration.ConfigurationSettings.AppSettings.Get("PassportNexus"));
                 HttpWebResponse webrsp = (HttpWebResponse)webreq.GetResponse();
                 if ((int)webrsp.StatusCode == 200)
                 {

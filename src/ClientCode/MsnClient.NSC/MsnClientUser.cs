@@ -25,6 +25,8 @@ namespace MsnClient.NotificationServer
 					return "Online";
 				case "BSY":
 					return "Busy";
+				case "AWY":
+					return "Away";
 				case "BRB":
 					return "Be-right-back";
 				case "HDN":
