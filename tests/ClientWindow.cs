@@ -44,9 +44,58 @@ namespace MsnClient.Tests
 			return (T)typeof(frmContacts).GetField(Field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
 		}
 
+		/// <summary>
+		/// Types the e-mail and password and clicks Connect, as a user does.
+		/// </summary>
+		public void Connect(string Email, string Password)
+		{
+			Do(delegate
+			{
+				Get<TextBox>("txtLogin").Text = Email;
+				Get<TextBox>("txtPassword").Text = Password;
+			});
+			Form.BeginInvoke(new Action(Get<Button>("btnConnect").PerformClick));
+		}
+
+		/// <summary>
+		/// The contact tree as text: each group's line, then its contacts' names indented.
+		/// </summary>
+		public string Tree()
+		{
+			return Call(delegate
+			{
+				string text = "";
+				foreach (TreeNode g in Get<TreeView>("trvContacts").Nodes)
+				{
+					text += g.Text + "\n";
+					foreach (TreeNode c in g.Nodes) text += "  " + c.Text + "\n";
+				}
+				return text;
+			});
+		}
+
+		/// <summary>
+		/// A click on a link of the skin.
+		/// </summary>
+		public void Navigate(string Address)
+		{
+			object nil = null;
+			Get<AxSHDocVw.AxWebBrowser>("FSkinWebBrowser").Navigate(Address, ref nil, ref nil, ref nil, ref nil);
+		}
+
+		public void WaitForTree(string Text)
+		{
+			Wait.For(delegate { return Tree().Contains(Text); }, "the tree to show " + Text);
+		}
+
+		public string Skin()
+		{
+			return Call(delegate { return Get<Control>("FSkinWebBrowser").Text; });
+		}
+
 		public void WaitForSkin(string Page)
 		{
-			Wait.For(delegate { return Call(delegate { return Get<Control>("FSkinWebBrowser").Text; }).Contains(Page); }, "skin " + Page);
+			Wait.For(delegate { return Skin().Contains(Page); }, "the skin to show " + Page);
 		}
 
 		public void Dispose()

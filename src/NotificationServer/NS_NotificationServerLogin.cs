@@ -266,6 +266,7 @@ namespace MsnClient.NotificationServer
                 httpReq.Headers.Add("Authorization", "Passport1.4 OrgVerb=GET,OrgURL=http%3A%2F%2Fmessenger%2Emsn%2Ecom,sign-in=" + User + ",pwd=" + Password + "," + Ticket);
 
                 HttpWebResponse httpRsp = (HttpWebResponse)httpReq.GetResponse();
+                httpRsp.Close();
                 if ((int)httpRsp.StatusCode == 200 | (int)httpRsp.StatusCode == 302)
                 {
                     string sStatus = Regex.Match(httpRsp.Headers["Authentication-Info"], @"da-status=\w+,").Value;
