@@ -12,31 +12,52 @@ namespace MsnClient.Tests
 	public class ClientWindow : IDisposable
 	{
 		public frmContacts Form;
-		private Thread FThread;
+		private static Thread FThread;
+		private static Control FInvoker;
 
+		/// <summary>
+		/// Opens the main window on the one thread that runs the test's windows, as the program's
+		/// windows share its main thread.
+		/// </summary>
 		public ClientWindow()
 		{
-			ManualResetEvent shown = new ManualResetEvent(false);
-			FThread = new Thread(delegate()
+			if (FThread == null || !FThread.IsAlive)
+			{
+				ManualResetEvent started = new ManualResetEvent(false);
+				FThread = new Thread(delegate()
+				{
+					FInvoker = new Control();
+					FInvoker.CreateControl();
+					started.Set();
+					Application.Run();
+				});
+				FThread.SetApartmentState(ApartmentState.STA);
+				FThread.IsBackground = true;
+				FThread.Start();
+				started.WaitOne();
+			}
+			FInvoker.Invoke(new Action(delegate
 			{
 				Form = new frmContacts();
-				Form.Shown += delegate { shown.Set(); };
-				Application.Run(Form);
-			});
-			FThread.SetApartmentState(ApartmentState.STA);
-			FThread.IsBackground = true;
-			FThread.Start();
-			Assert.True(shown.WaitOne(20000), "the main window did not open");
+				Form.Show();
+			}));
+		}
+
+		public bool Running
+		{
+			get { return FThread.IsAlive; }
 		}
 
 		public T Call<T>(Func<T> Action)
 		{
-			return (T)Form.Invoke(Action);
+			IAsyncResult result = Form.BeginInvoke(Action);
+			Assert.True(result.AsyncWaitHandle.WaitOne(20000), "the window does not answer");
+			return (T)Form.EndInvoke(result);
 		}
 
 		public void Do(Action Action)
 		{
-			Form.Invoke(Action);
+			Call(delegate { Action(); return 0; });
 		}
 
 		public T Get<T>(string Field)
@@ -83,6 +104,26 @@ namespace MsnClient.Tests
 			Get<AxSHDocVw.AxWebBrowser>("FSkinWebBrowser").Navigate(Address, ref nil, ref nil, ref nil, ref nil);
 		}
 
+		/// <summary>
+		/// Clicks a contact, then the "Start a conversation" item of the menu that shows.
+		/// </summary>
+		public void StartConversation(string Contact)
+		{
+			Form.BeginInvoke(new Action(delegate
+			{
+				TreeView tree = Get<TreeView>("trvContacts");
+				foreach (TreeNode g in tree.Nodes)
+				{
+					foreach (TreeNode c in g.Nodes)
+					{
+						if (c.Text == Contact) tree.SelectedNode = c;
+					}
+				}
+			}));
+			Wait.For(delegate { return Call(delegate { return Get<ContextMenu>("mnuChatMenu").MenuItems.Count; }) == 1; }, "the conversation menu");
+			Form.BeginInvoke(new Action(delegate { Get<ContextMenu>("mnuChatMenu").MenuItems[0].PerformClick(); }));
+		}
+
 		public void WaitForTree(string Text)
 		{
 			Wait.For(delegate { return Tree().Contains(Text); }, "the tree to show " + Text);
@@ -100,14 +141,17 @@ namespace MsnClient.Tests
 
 		public void Dispose()
 		{
-			try
+			if (Running)
 			{
-				Form.Invoke(new Action(Form.Close));
+				Do(delegate
+				{
+					foreach (Form f in new System.Collections.ArrayList(Application.OpenForms))
+					{
+						if (f is frmChat) f.Close();
+					}
+					Form.Close();
+				});
 			}
-			catch (Exception)
-			{
-			}
-			FThread.Join(5000);
 		}
 	}
 

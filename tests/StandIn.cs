@@ -17,7 +17,7 @@ namespace MsnClient.Tests
 		public static void Start()
 		{
 			if (FProcess != null && !FProcess.HasExited) return;
-			string folder = AppDomain.CurrentDomain.BaseDirectory;
+			string folder = Path.GetDirectoryName(typeof(StandIn).Assembly.Location);
 			ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(folder, "MsnServer.exe") + "\"");
 			info.UseShellExecute = false;
 			info.RedirectStandardOutput = true;

@@ -278,7 +278,7 @@ namespace MsnClient
             this.FSwitchboard =Switchboard;
             this.FSwitchboard.OnMessageRecieve +=new SwitchBoardConnection.TriggerOnMessageRecieve(FSwitchboard_OnMessageRecieve);
             this.FSwitchboard.OnMessageSend += new SwitchBoardConnection.TriggerOnMessageSend(FSwitchboard_OnMessageSent);
-            this.FSwitchboard.OnMessageFailure +=new SwitchBoardConnection.TriggerOnMessageFailure(FSwitchboard_OnMessageSent);
+            this.FSwitchboard.OnMessageFailure +=new SwitchBoardConnection.TriggerOnMessageFailure(FSwitchboard_OnMessageRecieve);
             this.FSwitchboard.OnDisconnect +=new SwitchBoardConnection.TriggerOnDisconnect(FSwitchboard_OnDisconnect);
             this.FSwitchboard.OnLoginCompleated +=new SwitchBoardConnection.TriggerOnLoginCompleated(FSwitchboard_OnLoginCompleated);
             

@@ -16,6 +16,7 @@ namespace MsnClient.NotificationServer
         private string CLIENT_ID = "<MSNP12_PRODUCT_KEY>";
         private string PROD_ID = "<MSNP12_PRODUCT_ID>";
         private string URLToGet;
+        private string FNexusUrl = System.Configuration.ConfigurationSettings.AppSettings.Get("PassportNexus");
 
         private string CVR_CurrentVersion;
         private string CVR_MinimumRecomendedVersion;
@@ -213,7 +214,7 @@ namespace MsnClient.NotificationServer
         {
             try
             {
-                HttpWebRequest webreq = FProxy.CreateWebRequest(System.Configuration.ConfigurationSettings.AppSettings.Get("PassportNexus"));
+                HttpWebRequest webreq = FProxy.CreateWebRequest(FNexusUrl);
                 HttpWebResponse webrsp = (HttpWebResponse)webreq.GetResponse();
                 if ((int)webrsp.StatusCode == 200)
                 {

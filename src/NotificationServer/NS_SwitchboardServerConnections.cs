@@ -87,12 +87,12 @@ namespace MsnClient.NotificationServer
                             string sIP = sAuthServer[0];
                             int iPort = int.Parse(sAuthServer[1]);
                             SwitchBoardConnection SBServer = new SwitchBoardConnection(FProxy);
-                            SBServer.JoinNewConversation(FUserName, UserEmailToConnectTo, sIP, iPort,CheckSum);
-                            
                             if (onSwitchboardConversation != null)
                             {
                                 onSwitchboardConversation(SBServer);
                             }
+                            SBServer.JoinNewConversation(FUserName, UserEmailToConnectTo, sIP, iPort,CheckSum);
+                            
                         }
                 }
             }
@@ -115,12 +115,12 @@ namespace MsnClient.NotificationServer
                         int sessionID = int.Parse(MessageSegments[1]);
                         string CheckSum = MessageSegments[4];
                         SwitchBoardConnection SBServer = new SwitchBoardConnection(FProxy);
-                        SBServer.JoinExsistingConversation(FUserName, sIP, iPort, CheckSum, sessionID);
-                        
                         if (onSwitchboardConversation != null)
                         {
                             onSwitchboardConversation(SBServer);
                         }
+                        SBServer.JoinExsistingConversation(FUserName, sIP, iPort, CheckSum, sessionID);
+                        
                     }
             }
             catch (Exception e)

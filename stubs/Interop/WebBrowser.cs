@@ -8,7 +8,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Web;
+using System.Net;
 using System.Windows.Forms;
 
 namespace mshtml
@@ -185,7 +185,7 @@ namespace AxSHDocVw
 				string tag = m.Groups[2].Value.ToLower();
 				if (!m.Groups[2].Success)
 				{
-					string words = Regex.Replace(HttpUtility.HtmlDecode(m.Value), "\\s+", " ");
+					string words = Regex.Replace(WebUtility.HtmlDecode(m.Value), "\\s+", " ");
 					text.Append(text[text.Length - 1] == '\n' ? words.TrimStart() : words);
 				}
 				else if (tag == "a" && m.Groups[1].Value == "")

@@ -890,7 +890,7 @@ namespace MsnClient
 		{
 			try
 			{
-				this.BeginInvoke(new SwitchboardIssues(DoSwitchboardIssues), new Object[] { Switchboard });
+				this.Invoke(new SwitchboardIssues(DoSwitchboardIssues), new Object[] { Switchboard });
 			}
 			catch(Exception ex)
 			{

@@ -1,0 +1,59 @@
+using System;
+using System.Reflection;
+using System.Windows.Forms;
+
+namespace MsnClient.Tests
+{
+	/// <summary>
+	/// A conversation window that the program opened.
+	/// </summary>
+	public class ChatWindow
+	{
+		public frmChat Form;
+
+		public static ChatWindow WaitForNew(ClientWindow Owner, ChatWindow Other)
+		{
+			ChatWindow chat = new ChatWindow();
+			Wait.For(delegate
+			{
+				return Owner.Call(delegate
+				{
+					foreach (Form f in Application.OpenForms)
+					{
+						if (f is frmChat && f.Visible && (Other == null || f != Other.Form)) chat.Form = (frmChat)f;
+					}
+					return chat.Form != null;
+				});
+			}, "a chat window");
+			return chat;
+		}
+
+		private T Get<T>(string Field)
+		{
+			return (T)typeof(frmChat).GetField(Field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
+		}
+
+		public string Text()
+		{
+			return (string)Form.Invoke(new Func<string>(delegate { return Get<Control>("FChatWebBrowser").Text; }));
+		}
+
+		public void WaitFor(string Text)
+		{
+			Wait.For(delegate { return this.Text().Contains(Text); }, "the chat window to show " + Text);
+		}
+
+		/// <summary>
+		/// Types a message and clicks the skin's send link.
+		/// </summary>
+		public void Send(string Message)
+		{
+			Form.Invoke(new Action(delegate
+			{
+				Get<TextBox>("txtMessageToSend").Text = Message;
+				object nil = null;
+				Get<AxSHDocVw.AxWebBrowser>("FSkinWebBrowser").Navigate("xcm:CHAT", ref nil, ref nil, ref nil, ref nil);
+			}));
+		}
+	}
+}
