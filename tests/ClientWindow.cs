@@ -43,11 +43,6 @@ namespace MsnClient.Tests
 			}));
 		}
 
-		public bool Running
-		{
-			get { return FThread.IsAlive; }
-		}
-
 		public T Call<T>(Func<T> Action)
 		{
 			IAsyncResult result = Form.BeginInvoke(Action);
@@ -141,7 +136,7 @@ namespace MsnClient.Tests
 
 		public void Dispose()
 		{
-			if (Running)
+			if (FThread.IsAlive && !Form.IsDisposed)
 			{
 				Do(delegate
 				{

@@ -87,6 +87,25 @@ namespace MsnClient.Tests
 			}
 		}
 
+		[Fact]
+		public void MainWindowChecksInputAndTellsWhenNoServerAnswers()
+		{
+			using (MessageBoxes boxes = new MessageBoxes())
+			using (ClientWindow window = new ClientWindow())
+			{
+				int seen = StandIn.Log.ToString().Length;
+				window.Connect("not-an-address", "secret");
+				Assert.Equal("Enter Email address and password", boxes.WaitForCaption());
+				window.Connect("alice@example.com", "");
+				Assert.Equal("Enter Email address and password", boxes.WaitForCaption());
+				Assert.DoesNotContain("DS >> VER", StandIn.Log.ToString().Substring(seen));
+
+				StandIn.Stop();
+				window.Connect("alice@example.com", "wonderland");
+				Assert.Equal("Unable to communicate with MSN network", boxes.WaitForCaption());
+			}
+		}
+
 		[Theory]
 		[InlineData("60120353987211494791", "c78335b032fec377afaf0c91c143cbac")]
 		[InlineData("86791487833664282739", "7ec12021317afe25033880a4f7bcbc25")]
