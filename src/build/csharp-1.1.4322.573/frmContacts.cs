@@ -542,6 +542,7 @@ namespace MsnClient
 					if (trvContacts.Nodes[rootCounter].Nodes.Count == 0)
 					{
 						trvContacts.Nodes.RemoveAt(rootCounter);
+						rootCounter--;
 					}
 					else 
 					{
