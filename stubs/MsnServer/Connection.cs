@@ -67,6 +67,32 @@ namespace MsnServer
 			return payload;
 		}
 
+		public delegate bool TriggerOnCommand(string[] Command);
+
+		/// <summary>
+		/// Hands each command line to Process until it answers false or the client leaves.
+		/// </summary>
+		public void Serve(string Name, TriggerOnCommand Process)
+		{
+			try
+			{
+				string line;
+				while ((line = ReadLine()) != null)
+				{
+					Console.Out.WriteLine(Name + " >> " + line);
+					if (line.Trim() == "") continue;
+					if (!Process(line.Split(' ')))
+					{
+						break;
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				Console.Out.WriteLine(Name + " connection ended: " + ex.Message);
+			}
+		}
+
 		public void Send(string Text)
 		{
 			byte[] data = Encoding.UTF8.GetBytes(Text);

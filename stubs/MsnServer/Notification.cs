@@ -66,23 +66,7 @@ namespace MsnServer
 
 		private void Run()
 		{
-			try
-			{
-				string line;
-				while ((line = FConnection.ReadLine()) != null)
-				{
-					Console.Out.WriteLine((FDispatch ? "DS" : "NS") + " >> " + line);
-					if (line.Trim() == "") continue;
-					if (!Process(line.Split(' ')))
-					{
-						break;
-					}
-				}
-			}
-			catch (Exception ex)
-			{
-				Console.Out.WriteLine("NS connection ended: " + ex.Message);
-			}
+			FConnection.Serve(FDispatch ? "DS" : "NS", new Connection.TriggerOnCommand(Process));
 			Leave();
 			FConnection.Close();
 		}

@@ -48,23 +48,7 @@ namespace MsnServer
 
 		private void Run()
 		{
-			try
-			{
-				string line;
-				while ((line = FConnection.ReadLine()) != null)
-				{
-					Console.Out.WriteLine("SB >> " + line);
-					if (line.Trim() == "") continue;
-					if (!Process(line.Split(' ')))
-					{
-						break;
-					}
-				}
-			}
-			catch (Exception ex)
-			{
-				Console.Out.WriteLine("SB connection ended: " + ex.Message);
-			}
+			FConnection.Serve("SB", new Connection.TriggerOnCommand(Process));
 			Leave();
 			FConnection.Close();
 		}
