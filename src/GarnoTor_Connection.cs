@@ -146,6 +146,7 @@ namespace MsnClient.Utils
                 IPEndPoint ep = new IPEndPoint (ip, Port);
                 FConnectionSocket = FProxy.CreateSocket();
                 FConnectionSocket.Blocking = false;
+                FConnectionCompleated.Reset();
                 FConnectionSocket.BeginConnect(Server, Port, new AsyncCallback(DoConnected), FConnectionSocket);
                 FConnectionCompleated.WaitOne();
                 }

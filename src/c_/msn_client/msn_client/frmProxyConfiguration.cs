@@ -419,7 +419,7 @@ namespace MsnClient
               try
               {
                   ProxyData pdd=new frmProxyConfiguration.ProxyData(txtSocksProxy , txtSocksPort , txtUser, txtPassword , txtHttpPort , txtHTTPServer , chkAuth , cmbTcpSetup , cmbHTTPSetup);
-                  Stream str = File.OpenWrite(PROXT_SETUP_FILENAME);                  
+                  Stream str = File.Create(PROXT_SETUP_FILENAME);                  
                   SoapFormatter s = new SoapFormatter();                
                   s.Serialize(str , pdd);
                   str.Close();
