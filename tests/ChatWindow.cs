@@ -1,5 +1,4 @@
 using System;
-using System.Reflection;
 using System.Windows.Forms;
 
 namespace MsnClient.Tests
@@ -28,9 +27,23 @@ namespace MsnClient.Tests
 			return chat;
 		}
 
-		private T Get<T>(string Field)
+		/// <summary>
+		/// Starts a conversation from one main window with a contact signed in at the other, and
+		/// waits until both chat windows show it started.
+		/// </summary>
+		public static ChatWindow Start(ClientWindow From, ClientWindow To, string Contact, out ChatWindow ToChat)
 		{
-			return (T)typeof(frmChat).GetField(Field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
+			From.StartConversation(Contact);
+			ChatWindow fromChat = WaitForNew(From, null);
+			ToChat = WaitForNew(To, fromChat);
+			fromChat.WaitFor("Conversation Started");
+			ToChat.WaitFor("Conversation Started");
+			return fromChat;
+		}
+
+		private T Get<T>(string Name)
+		{
+			return ClientWindow.Field<T>(Form, Name);
 		}
 
 		public string Text()

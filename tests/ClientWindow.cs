@@ -55,9 +55,17 @@ namespace MsnClient.Tests
 			Call(delegate { Action(); return 0; });
 		}
 
-		public T Get<T>(string Field)
+		public T Get<T>(string Name)
 		{
-			return (T)typeof(frmContacts).GetField(Field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
+			return Field<T>(Form, Name);
+		}
+
+		/// <summary>
+		/// A private field of one of the program's objects.
+		/// </summary>
+		public static T Field<T>(object Owner, string Name)
+		{
+			return (T)Owner.GetType().GetField(Name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Owner);
 		}
 
 		/// <summary>

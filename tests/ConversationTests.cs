@@ -22,11 +22,8 @@ namespace MsnClient.Tests
 				alice.Connect("alice@example.com", "wonderland");
 				alice.WaitForTree("Online [ 1 contact ]\n  Bob the Builder");
 
-				alice.StartConversation("Bob the Builder");
-				ChatWindow aliceChat = ChatWindow.WaitForNew(alice, null);
-				ChatWindow bobChat = ChatWindow.WaitForNew(bob, aliceChat);
-				aliceChat.WaitFor("Conversation Started");
-				bobChat.WaitFor("Conversation Started");
+				ChatWindow bobChat;
+				ChatWindow aliceChat = ChatWindow.Start(alice, bob, "Bob the Builder", out bobChat);
 
 				aliceChat.Send("Hello Bob");
 				bobChat.WaitFor("Hello Bob");

@@ -17,12 +17,7 @@ namespace MsnClient.Tests
 		{
 			if (FSocks != null && !FSocks.HasExited) return;
 			string folder = Path.GetDirectoryName(typeof(Proxies).Assembly.Location);
-			ProcessStartInfo info = new ProcessStartInfo("danted", "-f \"" + Path.Combine(folder, "danted.conf") + "\"");
-			info.UseShellExecute = false;
-			info.RedirectStandardError = true;
-			FSocks = Process.Start(info);
-			FSocks.ErrorDataReceived += delegate(object sender, DataReceivedEventArgs e) { lock (SocksLog) SocksLog.WriteLine(e.Data); };
-			FSocks.BeginErrorReadLine();
+			FSocks = StandIn.Run("danted", "-f \"" + Path.Combine(folder, "danted.conf") + "\"", SocksLog);
 			Wait.For(delegate { return SocksSaw("running"); }, "the SOCKS proxy to start");
 		}
 

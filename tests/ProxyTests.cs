@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Reflection;
 using System.Windows.Forms;
 using MsnClient.Utils;
 using Xunit;
@@ -21,11 +20,6 @@ namespace MsnClient.Tests
 			File.Delete("ProxySetup.xml");
 		}
 
-		private static T Field<T>(object Owner, string Name)
-		{
-			return (T)Owner.GetType().GetField(Name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Owner);
-		}
-
 		/// <summary>
 		/// Opens File > Proxy Setup, chooses a SOCKS entry with its user, and the HTTP proxy, then
 		/// clicks Ok or Cancel.
@@ -36,16 +30,16 @@ namespace MsnClient.Tests
 			Window.Do(delegate
 			{
 				Window.Get<MenuItem>("mnuProxySetup").PerformClick();
-				Field<ComboBox>(dialog, "cmbTcpSetup").SelectedIndex = Socks;
-				Field<TextBox>(dialog, "txtSocksProxy").Text = Server;
-				Field<TextBox>(dialog, "txtSocksPort").Text = "1080";
-				Field<CheckBox>(dialog, "chkAuth").Checked = User != "";
-				Field<TextBox>(dialog, "txtUser").Text = User;
-				Field<TextBox>(dialog, "txtPassword").Text = Password;
-				Field<ComboBox>(dialog, "cmbHTTPSetup").SelectedIndex = 1;
-				Field<TextBox>(dialog, "txtHTTPServer").Text = Server;
-				Field<TextBox>(dialog, "txtHttpPort").Text = "8888";
-				Field<Button>(dialog, Button).PerformClick();
+				ClientWindow.Field<ComboBox>(dialog, "cmbTcpSetup").SelectedIndex = Socks;
+				ClientWindow.Field<TextBox>(dialog, "txtSocksProxy").Text = Server;
+				ClientWindow.Field<TextBox>(dialog, "txtSocksPort").Text = "1080";
+				ClientWindow.Field<CheckBox>(dialog, "chkAuth").Checked = User != "";
+				ClientWindow.Field<TextBox>(dialog, "txtUser").Text = User;
+				ClientWindow.Field<TextBox>(dialog, "txtPassword").Text = Password;
+				ClientWindow.Field<ComboBox>(dialog, "cmbHTTPSetup").SelectedIndex = 1;
+				ClientWindow.Field<TextBox>(dialog, "txtHTTPServer").Text = Server;
+				ClientWindow.Field<TextBox>(dialog, "txtHttpPort").Text = "8888";
+				ClientWindow.Field<Button>(dialog, Button).PerformClick();
 			});
 			return dialog;
 		}
@@ -58,16 +52,16 @@ namespace MsnClient.Tests
 				frmProxyConfiguration dialog = SetProxy(window, 2, "a-much-longer-proxy-name.example.org", "somebody-with-a-long-name", "a-long-password", "btnOk");
 				SetProxy(window, 2, "localhost", "msnproxy", "socks-secret", "btnOk");
 				SetProxy(window, 1, "elsewhere", "", "", "btnCancel");
-				Assert.Equal("localhost", window.Call(delegate { return Field<TextBox>(dialog, "txtSocksProxy").Text; }));
+				Assert.Equal("localhost", window.Call(delegate { return ClientWindow.Field<TextBox>(dialog, "txtSocksProxy").Text; }));
 
 				ProxyConnection proxy = window.Call(delegate { return new frmProxyConfiguration().getProxyDetails(); });
-				Assert.Equal(SocksProxyType.socks5, Field<SocksProxyType>(proxy, "FSocksProxyType"));
-				Assert.Equal("localhost", Field<string>(proxy, "FSocksProxyServer"));
-				Assert.Equal(1080, Field<int>(proxy, "FSocksProxyPort"));
-				Assert.Equal("msnproxy", Field<string>(proxy, "FSocksProxyUserName"));
-				Assert.Equal("socks-secret", Field<string>(proxy, "FsocksProxyPassword"));
-				Assert.Equal("localhost", Field<string>(proxy, "FWebProxyServer"));
-				Assert.Equal(8888, Field<int>(proxy, "FWebProxyPort"));
+				Assert.Equal(SocksProxyType.socks5, ClientWindow.Field<SocksProxyType>(proxy, "FSocksProxyType"));
+				Assert.Equal("localhost", ClientWindow.Field<string>(proxy, "FSocksProxyServer"));
+				Assert.Equal(1080, ClientWindow.Field<int>(proxy, "FSocksProxyPort"));
+				Assert.Equal("msnproxy", ClientWindow.Field<string>(proxy, "FSocksProxyUserName"));
+				Assert.Equal("socks-secret", ClientWindow.Field<string>(proxy, "FsocksProxyPassword"));
+				Assert.Equal("localhost", ClientWindow.Field<string>(proxy, "FWebProxyServer"));
+				Assert.Equal(8888, ClientWindow.Field<int>(proxy, "FWebProxyPort"));
 			}
 		}
 
@@ -82,27 +76,27 @@ namespace MsnClient.Tests
 					string on = "";
 					foreach (string name in new string[] { "txtSocksProxy", "txtSocksPort", "chkAuth", "txtUser", "txtPassword", "txtHTTPServer", "txtHttpPort" })
 					{
-						if (Field<Control>(dialog, name).Enabled) on += name + " ";
+						if (ClientWindow.Field<Control>(dialog, name).Enabled) on += name + " ";
 					}
 					return on;
 				};
 				Assert.Equal("", window.Call(delegate
 				{
 					window.Get<MenuItem>("mnuProxySetup").PerformClick();
-					Field<ComboBox>(dialog, "cmbTcpSetup").SelectedIndex = 0;
-					Field<CheckBox>(dialog, "chkAuth").Checked = true;
-					Field<ComboBox>(dialog, "cmbHTTPSetup").SelectedIndex = 0;
+					ClientWindow.Field<ComboBox>(dialog, "cmbTcpSetup").SelectedIndex = 0;
+					ClientWindow.Field<CheckBox>(dialog, "chkAuth").Checked = true;
+					ClientWindow.Field<ComboBox>(dialog, "cmbHTTPSetup").SelectedIndex = 0;
 					return enabled();
 				}));
 				Assert.Equal("txtSocksProxy txtSocksPort chkAuth txtUser txtPassword ", window.Call(delegate
 				{
-					Field<ComboBox>(dialog, "cmbTcpSetup").SelectedIndex = 2;
+					ClientWindow.Field<ComboBox>(dialog, "cmbTcpSetup").SelectedIndex = 2;
 					return enabled();
 				}));
 				Assert.Equal("txtSocksProxy txtSocksPort chkAuth txtHTTPServer txtHttpPort ", window.Call(delegate
 				{
-					Field<CheckBox>(dialog, "chkAuth").Checked = false;
-					Field<ComboBox>(dialog, "cmbHTTPSetup").SelectedIndex = 1;
+					ClientWindow.Field<CheckBox>(dialog, "chkAuth").Checked = false;
+					ClientWindow.Field<ComboBox>(dialog, "cmbHTTPSetup").SelectedIndex = 1;
 					return enabled();
 				}));
 			}
@@ -121,11 +115,8 @@ namespace MsnClient.Tests
 				alice.WaitForTree("Online [ 1 contact ]\n  Bob the Builder");
 				Assert.True(Proxies.SocksSaw("username%msnproxy@.* -> .*\\.1864"));
 
-				alice.StartConversation("Bob the Builder");
-				ChatWindow aliceChat = ChatWindow.WaitForNew(alice, null);
-				ChatWindow bobChat = ChatWindow.WaitForNew(bob, aliceChat);
-				aliceChat.WaitFor("Conversation Started");
-				bobChat.WaitFor("Conversation Started");
+				ChatWindow bobChat;
+				ChatWindow aliceChat = ChatWindow.Start(alice, bob, "Bob the Builder", out bobChat);
 				aliceChat.Send("Hello through the proxy");
 				bobChat.WaitFor("Hello through the proxy");
 				Assert.True(Proxies.SocksSaw("username%msnproxy@.* -> .*\\.1865"));

@@ -18,14 +18,23 @@ namespace MsnClient.Tests
 		{
 			if (FProcess != null && !FProcess.HasExited) return;
 			string folder = Path.GetDirectoryName(typeof(StandIn).Assembly.Location);
-			ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(folder, "MsnServer.exe") + "\"");
+			FProcess = Run("mono", "\"" + Path.Combine(folder, "MsnServer.exe") + "\"", Log);
+			Wait.For(delegate { return Listening(); }, "the stand-in to listen");
+		}
+
+		/// <summary>
+		/// Starts a server program, what it writes kept in the log; tests/run.sh stops it when the
+		/// tests end.
+		/// </summary>
+		public static Process Run(string Program, string Arguments, StringWriter ToLog)
+		{
+			ProcessStartInfo info = new ProcessStartInfo(Program, Arguments);
 			info.UseShellExecute = false;
 			info.RedirectStandardOutput = true;
-			FProcess = Process.Start(info);
-			FProcess.OutputDataReceived += delegate(object sender, DataReceivedEventArgs e) { lock (Log) Log.WriteLine(e.Data); };
-			FProcess.BeginOutputReadLine();
-			AppDomain.CurrentDomain.DomainUnload += delegate { Stop(); };
-			Wait.For(delegate { return Listening(); }, "the stand-in to listen");
+			Process process = Process.Start(info);
+			process.OutputDataReceived += delegate(object sender, DataReceivedEventArgs e) { lock (ToLog) ToLog.WriteLine(e.Data); };
+			process.BeginOutputReadLine();
+			return process;
 		}
 
 		public static void Stop()
