@@ -94,7 +94,7 @@ namespace MsnClient.Utils
                         {
                         if (FOnDataRecieve != null) FOnDataRecieve(this, dr.sRecievedData);
                         FRecieveingCompleated.Set();
-                        StartRecieveing();
+                        if (dr.FConnectionSocket == FConnectionSocket) StartRecieveing();
                         }
                     else 
                         {
@@ -132,7 +132,7 @@ namespace MsnClient.Utils
                 //Mustn't delete this
                 FSendingCompleated.Set();
                 Console.Out.WriteLine("Error On dosend Socket : " + ex.Message);
-                Disconnect();
+                if (ar.AsyncState == FConnectionSocket) Disconnect();
                 }
             }
 

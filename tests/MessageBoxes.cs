@@ -19,13 +19,20 @@ namespace MsnClient.Tests
 			{
 				while (!FStop)
 				{
-					foreach (Form f in Application.OpenForms)
+					try
 					{
-						if (f.GetType().Name == "MessageBoxForm" && f.Visible)
+						foreach (Form f in Application.OpenForms)
 						{
-							FCaption = f.Text;
-							f.BeginInvoke(new Action(f.Close));
+							if (f.GetType().Name == "MessageBoxForm" && f.Visible)
+							{
+								FCaption = f.Text;
+								f.BeginInvoke(new Action(f.Close));
+							}
 						}
+					}
+					catch (InvalidOperationException)
+					{
+						// A window opened or closed while the list was read: read it again
 					}
 					Thread.Sleep(100);
 				}
