@@ -51,6 +51,7 @@ namespace MsnClient.Tests
 			{
 				frmProxyConfiguration dialog = SetProxy(window, 2, "a-much-longer-proxy-name.example.org", "somebody-with-a-long-name", "a-long-password", "btnOk");
 				SetProxy(window, 2, "localhost", "msnproxy", "socks-secret", "btnOk");
+				Assert.DoesNotContain("socks-secret", File.ReadAllText("ProxySetup.xml"));
 				SetProxy(window, 1, "elsewhere", "", "", "btnCancel");
 				Assert.Equal("localhost", window.Call(delegate { return ClientWindow.Field<TextBox>(dialog, "txtSocksProxy").Text; }));
 

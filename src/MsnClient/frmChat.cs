@@ -192,7 +192,7 @@ namespace MsnClient
 
         void IDocHostUIHandler.GetHostInfo(ref MsHtmHstInterop._DOCHOSTUIINFO pInfo)
         {
-            pInfo.dwFlags |= 4u;
+            pInfo.dwFlags |= 4u | 8u; // No 3D border, no scroll bars
         }
 
         void IDocHostUIHandler.GetOptionKeyPath(out string pchKey, uint dw)
@@ -253,7 +253,7 @@ namespace MsnClient
 		#region SwitchBoard Events
         public void FSwitchboard_OnMessageSent(string Message)
         {
-            this.NavagateToURL(WebUtility.HtmlEncode(this.txtMessageToSend.Text),false);
+            this.NavagateToURL(WebUtility.HtmlEncode(this.txtMessageToSend.Text),true);
         }
 
         #endregion
@@ -327,7 +327,7 @@ namespace MsnClient
 
         private void DoOnMessageRecieve(string Message)
         {
-            this.NavagateToURL(WebUtility.HtmlEncode(Message),true);
+            this.NavagateToURL(WebUtility.HtmlEncode(Message),false);
         }
         private void NavagateToURL(string Message,bool Sent)
         {
@@ -403,6 +403,7 @@ doc.close();
             {
                 this.FSwitchboard.Chat(this.txtMessageToSend.Text);
                 this.txtMessageToSend.Text = "";
+                e.Handled = true;
             }
         }
 

@@ -174,6 +174,7 @@ namespace MsnClient
 		{
 			if( disposing )
 			{
+				if (components != null) components.Dispose();
 				this.FSkinWebBrowser.Dispose();
 			}
 			base.Dispose( disposing );
@@ -498,13 +499,13 @@ namespace MsnClient
 			int ImageKey = -1;
 			if (System.IO.File.Exists("../../Resources/" + user.EmailAddress_N + ".png"))
 			{
-				System.Drawing.Image img = System.Drawing.Image.FromFile("../../Resources/" + user.EmailAddress_N + ".png");
-				ImageKey = this.imgItems.Images.Add(img, Color.White);
+				using (System.Drawing.Image img = System.Drawing.Image.FromFile("../../Resources/" + user.EmailAddress_N + ".png"))
+					ImageKey = this.imgItems.Images.Add(new Bitmap(img), Color.White);
 			}
 			else if (System.IO.File.Exists("../../Resources/" + user.OnlineState + ".png"))
 			{
-				System.Drawing.Image img = System.Drawing.Image.FromFile("../../Resources/" + user.OnlineState + ".png");
-				ImageKey = this.imgItems.Images.Add(img, System.Drawing.Color.Transparent);
+				using (System.Drawing.Image img = System.Drawing.Image.FromFile("../../Resources/" + user.OnlineState + ".png"))
+					ImageKey = this.imgItems.Images.Add(new Bitmap(img), System.Drawing.Color.Transparent);
 			}
 			return ImageKey;
 		}
@@ -591,28 +592,30 @@ namespace MsnClient
 		{
 			MsnUser user = fSelectedUser;
 			e.Graphics.Clear(Color.GhostWhite);
+			Font font = new Font("Arial unicode ms", 8);
 
 			if (System.IO.File.Exists("../../Resources/" + user.EmailAddress_N + ".png"))
 			{
-				System.Drawing.Image img = System.Drawing.Image.FromFile("../../Resources/" + user.EmailAddress_N + ".png");
-				e.Graphics.DrawImage(img, new Rectangle(2, 2, 36, 36));
+				using (System.Drawing.Image img = System.Drawing.Image.FromFile("../../Resources/" + user.EmailAddress_N + ".png"))
+					e.Graphics.DrawImage(img, new Rectangle(2, 2, 36, 36));
 			}
 			else if (System.IO.File.Exists("../../Resources/" + user.OnlineState + ".png"))
 			{
-				System.Drawing.Image img = System.Drawing.Image.FromFile("../../Resources/" + user.OnlineState + ".png");
-				e.Graphics.DrawImage(img, new Rectangle(2, 2, 36, 36));
+				using (System.Drawing.Image img = System.Drawing.Image.FromFile("../../Resources/" + user.OnlineState + ".png"))
+					e.Graphics.DrawImage(img, new Rectangle(2, 2, 36, 36));
 			}
-			e.Graphics.DrawString("Name   ", new Font("Arial unicode ms", 8), new SolidBrush(Color.Green), new Rectangle(4, 46, 40, 15));
-			e.Graphics.DrawString("Email  ", new Font("Arial unicode ms", 8), new SolidBrush(Color.Red), new Rectangle(4, 60, 40, 15));
-			e.Graphics.DrawString("Status ", new Font("Arial unicode ms", 8), new SolidBrush(Color.Blue), new Rectangle(4, 74, 40, 15));
+			e.Graphics.DrawString("Name   ", font, Brushes.Green, new Rectangle(4, 46, 40, 15));
+			e.Graphics.DrawString("Email  ", font, Brushes.Red, new Rectangle(4, 60, 40, 15));
+			e.Graphics.DrawString("Status ", font, Brushes.Blue, new Rectangle(4, 74, 40, 15));
 
-			e.Graphics.DrawString("Click inside the window to chat", new Font("Arial unicode ms", 8), new SolidBrush(Color.Gray), new Rectangle(40, 4, 200, 40));
-			e.Graphics.DrawString("Click outside this window to close", new Font("Arial unicode ms", 8), new SolidBrush(Color.Gray), new Rectangle(40, 18, 200, 40));
-			e.Graphics.DrawString("Contact details", new Font("Arial unicode ms", 8), new SolidBrush(Color.Black), new Rectangle(40, 32, 200, 40));
+			e.Graphics.DrawString("Click inside the window to chat", font, Brushes.Gray, new Rectangle(40, 4, 200, 40));
+			e.Graphics.DrawString("Click outside this window to close", font, Brushes.Gray, new Rectangle(40, 18, 200, 40));
+			e.Graphics.DrawString("Contact details", font, Brushes.Black, new Rectangle(40, 32, 200, 40));
 
-			e.Graphics.DrawString(": " + user.DisplayName_F, new Font("Arial unicode ms", 8), new SolidBrush(Color.Green), new Rectangle(38, 46, 175, 15));
-			e.Graphics.DrawString(": " + user.EmailAddress_N, new Font("Arial unicode ms", 8), new SolidBrush(Color.Red), new Rectangle(38, 60, 175, 15));
-			e.Graphics.DrawString(": " + user.getOnlineState(), new Font("Arial unicode ms", 8), new SolidBrush(Color.Blue), new Rectangle(38, 74, 175, 15));
+			e.Graphics.DrawString(": " + user.DisplayName_F, font, Brushes.Green, new Rectangle(38, 46, 175, 15));
+			e.Graphics.DrawString(": " + user.EmailAddress_N, font, Brushes.Red, new Rectangle(38, 60, 175, 15));
+			e.Graphics.DrawString(": " + user.getOnlineState(), font, Brushes.Blue, new Rectangle(38, 74, 175, 15));
+			font.Dispose();
 
 		}
 
@@ -630,7 +633,7 @@ namespace MsnClient
 
 		private void mnuConnect_Click(object sender, System.EventArgs e)
 		{
-			if (Regex.IsMatch(this.txtLogin.Text, @"\w+([-+.]\w+)*@\w+([-.]\w+)*\.\w+([-.]\w+)*", RegexOptions.Singleline) && this.txtPassword.Text.Trim() != "")
+			if (Regex.IsMatch(this.txtLogin.Text, @"^\w+([-+.]\w+)*@\w+([-.]\w+)*\.\w+([-.]\w+)*$", RegexOptions.Singleline) && this.txtPassword.Text.Trim() != "")
 			{
 				FSendInitialStatusCode = true;
 				ProxyConnection urlProxy = this.FProxyConfiguration.getProxyDetails();

@@ -6,6 +6,8 @@ using MsnClient.Utils;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Soap;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace MsnClient
 {
@@ -29,7 +31,7 @@ namespace MsnClient
                 FsSocksProxyServer = txtSocksProxy.Text;
                 FsSocksProxyPort = txtSocksPort.Text;
                 FsSocketProxyUserName = txtUser.Text;
-                FsSocketProxyPassword = txtPassword.Text;
+                FsSocketProxyPassword = Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(txtPassword.Text), null, DataProtectionScope.CurrentUser));
                 FsHTTPProxyServer= txtHttpProxy.Text;
                 FsHTTPProxyPort = txtHttpPort.Text;
                 FbAuthenticationRequired = chkAuth.Checked;
@@ -41,7 +43,7 @@ namespace MsnClient
                 txtSocksProxy.Text = FsSocksProxyServer ;
                 txtSocksPort.Text =FsSocksProxyPort;
                 txtUser.Text =  FsSocketProxyUserName ;
-                txtPassword.Text =FsSocketProxyPassword ;
+                txtPassword.Text = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(FsSocketProxyPassword), null, DataProtectionScope.CurrentUser));
                 txtHttpPort.Text =FsHTTPProxyPort ;
                 txtHttpProxy.Text=FsHTTPProxyServer;
                 chkAuth.Checked =  FbAuthenticationRequired;
@@ -427,6 +429,7 @@ namespace MsnClient
               catch(Exception x)
               {
                   Console.Out.WriteLine("frmProxyConfiguration.cs {private void SaveToXml()} " + "With message :" + x.Message);
+                  MessageBox.Show("The proxy setup could not be saved: " + x.Message, "Proxy Setup", MessageBoxButtons.OK, MessageBoxIcon.Error);
               }
 
 
@@ -439,12 +442,13 @@ namespace MsnClient
             {
                 if (File.Exists(PROXT_SETUP_FILENAME)==true)
                 { 
-                   FileStream stream = new FileStream(PROXT_SETUP_FILENAME,FileMode.Open);
-                   SoapFormatter q=new SoapFormatter();
-                   q.Binder = new ProxyDataBinder();
-                   ProxyData pdd=(ProxyData) (q.Deserialize(stream));
-                   pdd.recoverData(txtSocksProxy , txtSocksPort ,	txtUser , txtPassword , txtHttpPort , txtHTTPServer, chkAuth , cmbTcpSetup , cmbHTTPSetup); 
-                   stream.Close();
+                   using (FileStream stream = new FileStream(PROXT_SETUP_FILENAME,FileMode.Open))
+                   {
+                       SoapFormatter q=new SoapFormatter();
+                       q.Binder = new ProxyDataBinder();
+                       ProxyData pdd=(ProxyData) (q.Deserialize(stream));
+                       pdd.recoverData(txtSocksProxy , txtSocksPort ,	txtUser , txtPassword , txtHttpPort , txtHTTPServer, chkAuth , cmbTcpSetup , cmbHTTPSetup); 
+                   }
                 }
             }
             catch(Exception x)
