@@ -34,6 +34,7 @@ namespace MsnClient.Utils
         private System.Threading.ManualResetEvent FConnectionCompleated = new ManualResetEvent(false);
         private System.Threading.ManualResetEvent FSendingCompleated = new ManualResetEvent(false);
         private System.Threading.ManualResetEvent FRecieveingCompleated = new ManualResetEvent(false);
+        private Decoder FDecoder = Encoding.UTF8.GetDecoder();
         
         public ConnectionSocket()
             {
@@ -89,7 +90,9 @@ namespace MsnClient.Utils
                 Console.Out.WriteLine(nBytesRec + " - " + dr.FConnectionSocket.Available);
                 if (nBytesRec > 0) 
                     {
-                    dr.sRecievedData += Encoding.UTF8.GetString(dr.FBytesReceived, 0, Math.Min(nBytesRec, dr.FBytesReceived.Length));
+                    char[] aChars = new char[FDecoder.GetCharCount(dr.FBytesReceived, 0, nBytesRec)];
+                    FDecoder.GetChars(dr.FBytesReceived, 0, nBytesRec, aChars, 0);
+                    dr.sRecievedData += new string(aChars);
                     if (dr.FConnectionSocket.Available == 0)
                         {
                         if (FOnDataRecieve != null) FOnDataRecieve(this, dr.sRecievedData);
@@ -162,8 +165,8 @@ namespace MsnClient.Utils
             try 
                 {
                 TestConnected();
-                ASCIIEncoding ascii = new ASCIIEncoding();
-                byte[] aDataToSend = ascii.GetBytes(Message);
+                byte[] aDataToSend = Encoding.UTF8.GetBytes(Message);
+                FSendingCompleated.Reset();
                 FConnectionSocket.BeginSend(aDataToSend, 0, aDataToSend.Length, SocketFlags.None, new AsyncCallback(DoSend), FConnectionSocket);
                 FSendingCompleated.WaitOne();
                 }
@@ -205,6 +208,11 @@ namespace MsnClient.Utils
                     FConnectionSocket.Close();
                     FConnectionSocket = null;
                     if (FOnDisonnected != null) FOnDisonnected(this);
+                    }
+                else if (FConnectionSocket != null)
+                    {
+                    FConnectionSocket.Close();
+                    FConnectionSocket = null;
                     }
                 }
             catch (Exception ex)
@@ -340,8 +348,9 @@ namespace MsnClient.Utils
                     }
                 return request;
                 }
-            catch 
+            catch (Exception ex)
                 {
+                Console.Out.WriteLine("Web request creation failure : " + ex.Message);
                 return null;
                 }
             }

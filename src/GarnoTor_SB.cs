@@ -75,7 +75,7 @@ namespace MsnClient.SwitchBoardServer
         public void Chat(string Message)
             {
             string MIME = "MIME-Version: 1.0\r\nContent-Type: text/plain; charset=UTF-8\r\nX-MMS-IM-Format: FN=Arial; EF=I; CO=0; CS=0; PF=22\r\n\r\n" + Message;
-            SendMessage("MSG","U " + MIME.Length + "\r\n" + MIME);
+            SendMessage("MSG","U " + System.Text.Encoding.UTF8.GetByteCount(MIME) + "\r\n" + MIME);
 
             if (FOnMessageSend != null)  FOnMessageSend(MIME + "\r\n");
             }

@@ -1,5 +1,7 @@
 using System;
 using System.Windows.Forms;
+using MsnClient.NotificationServer;
+using MsnClient.Utils;
 using Xunit;
 
 namespace MsnClient.Tests
@@ -32,6 +34,19 @@ namespace MsnClient.Tests
 				alice.WaitForTree("Offline [ 2 contacts ]");
 				Assert.DoesNotContain("Online", alice.Tree());
 			}
+		}
+
+		[Fact]
+		public void OnlineNoticeWithDisplayObjectKeepsTheClientId()
+		{
+			NotificationServerContactList list = new NotificationServerContactList(new ProxyConnection());
+			MsnUser seen = null;
+			list.OnContactOnline += delegate(MsnUser User) { seen = User; };
+			list.ProcessMessage("LST N=bob@example.com F=Bob C=7 11 1".Split(' '));
+			list.ProcessMessage("NLN BSY bob@example.com Bob 1342177280 %3Cmsnobj%2F%3E".Split(' '));
+			Assert.Equal("BSY", seen.OnlineState);
+			Assert.Equal("1342177280", seen.ClientID);
+			Assert.Equal("<msnobj/>", seen.MSNObject);
 		}
 
 		[Fact]

@@ -75,6 +75,14 @@ namespace MsnClient.Tests
 		}
 
 		[Fact]
+		public void PasswordWithCommaEqualsAndPercentSignsIn()
+		{
+			Client dave = Client.SignIn("dave@example.com", "100%,sure=yes");
+			Assert.Equal("Dave", dave.Me.DisplayName_F);
+			dave.NS.StopConnectionSequence();
+		}
+
+		[Fact]
 		public void WrongPasswordEndsTheConnection()
 		{
 			using (MessageBoxes boxes = new MessageBoxes())

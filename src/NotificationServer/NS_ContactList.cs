@@ -121,7 +121,7 @@ namespace MsnClient.NotificationServer
                 if (User.DisplayName_F == null)
                     User.DisplayName_F = "[" + User.EmailAddress_N + "]";
                 FLastUserProcessed = User.EmailAddress_N;
-                FUsers.Add(FLastUserProcessed, User);
+                FUsers[FLastUserProcessed] = User;
                 SendContact(User);
             }
             catch (Exception e)
@@ -168,9 +168,9 @@ namespace MsnClient.NotificationServer
                 MsnUser User = (MsnUser)FUsers[MessageSegments[2]];
                 User.OnlineState = MessageSegments[1];
                 User.DisplayName_F = uuDecode(MessageSegments[3]);
-                if (MessageSegments.Length == 5)
+                if (MessageSegments.Length > 4)
                     User.ClientID = MessageSegments[4];
-                else if (MessageSegments.Length == 6)
+                if (MessageSegments.Length > 5)
                 {
                     User.MSNObject = uuDecode(MessageSegments[5]);
 

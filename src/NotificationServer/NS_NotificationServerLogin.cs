@@ -242,7 +242,15 @@ namespace MsnClient.NotificationServer
                 if (MessageSegments[2] == "TWN" && MessageSegments[3] == "S")
                 {
                     GetNexusUrls();
-                    SendMessage("USR", "TWN S " + GetTickets(FUserName, FPassword, MessageSegments[4], "https://" + (string)FPassportURLS["DALogin"]) + "\r\n");
+                    string sTicket = (FPassportURLS == null) ? "" : GetTickets(FUserName, FPassword, MessageSegments[4], "https://" + (string)FPassportURLS["DALogin"]);
+                    if (sTicket == "")
+                    {
+                        Disconnect();
+                    }
+                    else
+                    {
+                        SendMessage("USR", "TWN S " + sTicket + "\r\n");
+                    }
                 }
                 else if (MessageSegments[2] == "OK")
                 {
@@ -264,16 +272,18 @@ namespace MsnClient.NotificationServer
             try
             {
                 HttpWebRequest httpReq = FProxy.CreateWebRequest(server);
-                httpReq.Headers.Add("Authorization", "Passport1.4 OrgVerb=GET,OrgURL=http%3A%2F%2Fmessenger%2Emsn%2Ecom,sign-in=" + User + ",pwd=" + Password + "," + Ticket);
+                httpReq.Headers.Add("Authorization", "Passport1.4 OrgVerb=GET,OrgURL=http%3A%2F%2Fmessenger%2Emsn%2Ecom,sign-in=" + Uri.EscapeDataString(User) + ",pwd=" + Uri.EscapeDataString(Password) + "," + Ticket);
 
                 HttpWebResponse httpRsp = (HttpWebResponse)httpReq.GetResponse();
+                int iStatusCode = (int)httpRsp.StatusCode;
+                WebHeaderCollection aHeaders = httpRsp.Headers;
                 httpRsp.Close();
-                if ((int)httpRsp.StatusCode == 200 | (int)httpRsp.StatusCode == 302)
+                if (iStatusCode == 200 | iStatusCode == 302)
                 {
-                    string sStatus = Regex.Match(httpRsp.Headers["Authentication-Info"], @"da-status=\w+,").Value;
+                    string sStatus = Regex.Match(aHeaders["Authentication-Info"], @"da-status=\w+,").Value;
                     if (sStatus == "da-status=success,")
                     {
-                        string sToken = httpRsp.Headers["Authentication-Info"];
+                        string sToken = aHeaders["Authentication-Info"];
 
                         string sHFSM = Regex.Match(sToken, "'t=[\\W\\w]+'").Value;
 
@@ -281,7 +291,7 @@ namespace MsnClient.NotificationServer
                     }
                     else if (sStatus == "da-status=redir,")
                     {
-                        string sLocation = httpRsp.Headers["Location"];
+                        string sLocation = aHeaders["Location"];
                         Uri redirectUri;
                         if (Uri.TryCreate(sLocation, UriKind.Absolute, out redirectUri) && redirectUri.Scheme == Uri.UriSchemeHttps)
                         {

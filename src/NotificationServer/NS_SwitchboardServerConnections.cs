@@ -13,14 +13,14 @@ namespace MsnClient.NotificationServer
     /// </summary>
     public class SwitchboardServerConnections : AbstractProtocalHandler 
     {
-        private Stack FConnectionsToEstablish;
+        private Queue FConnectionsToEstablish;
         private string FUserName;
 
         public SwitchboardServerConnections(ProxyConnection proxy):base(proxy)
         {
             try
             {
-                FConnectionsToEstablish = new Stack();
+                FConnectionsToEstablish = new Queue();
                 PROTOCALS_KNOWN = new string[] { "XFR", "USR","RNG" };
             }
             catch (Exception e)
@@ -66,7 +66,7 @@ namespace MsnClient.NotificationServer
         /// <param name="UserToconnect">Pushes the email address we wanting to talk to onto the Connection Establishing queue</param>
         public void ConnectToSwitchBoard(string UserToconnect)
         {
-            FConnectionsToEstablish.Push(UserToconnect);
+            FConnectionsToEstablish.Enqueue(UserToconnect);
             SendMessage("XFR", "SB\r\n");
         }
 
@@ -82,7 +82,7 @@ namespace MsnClient.NotificationServer
                         {
                             //Connect and ready to go
                             Console.Out.WriteLine("SBConnecting to " + sAuthServer[0] + " : " + sAuthServer[1]);
-                            string UserEmailToConnectTo = (string)FConnectionsToEstablish.Pop();
+                            string UserEmailToConnectTo = (string)FConnectionsToEstablish.Dequeue();
                             string CheckSum = MessageSegments[5];
                             string sIP = sAuthServer[0];
                             int iPort = int.Parse(sAuthServer[1]);

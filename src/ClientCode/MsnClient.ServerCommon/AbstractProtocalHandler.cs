@@ -112,7 +112,7 @@ namespace MsnClient.ServerCommon
 		public string uuDecode( string sEncoded )
 		{
 
-			String Out = Regex.Replace( sEncoded, "%[a-f,A-F,0-9]{2}" , new MatchEvaluator(UnescapeText)  );
+			String Out = Regex.Replace( sEncoded, "%[a-fA-F0-9]{2}" , new MatchEvaluator(UnescapeText)  );
 			return Out;
 
 		}
@@ -130,7 +130,7 @@ namespace MsnClient.ServerCommon
 			catch(Exception e)
 			{
 				System.Console.Out.WriteLine(e.Message);
-				return "Error :" + e.Message;
+				return m.ToString();
 			}
 
 		}
