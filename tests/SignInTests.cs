@@ -120,7 +120,7 @@ namespace MsnClient.Tests
 		[InlineData("22210219642164014968", "85ecb0db8f32113df79ce0892b9a102c")]
 		public void ChallengeAnswer(string Challenge, string Answer)
 		{
-			Assert.Equal(Answer, GarnoTor_ChallangeGenarator.CreateChallengeResponse("YMM8C_H7KCQ2S_KL", "PROD0090YUAUV{2B", Challenge));
+			Assert.Equal(Answer, ChallangeGenarator.CreateChallengeResponse("YMM8C_H7KCQ2S_KL", "PROD0090YUAUV{2B", Challenge));
 		}
 	}
 }

@@ -9,10 +9,10 @@ namespace MsnClient.NotificationServer
     /// <summary>
     /// This class computes an encrypted challange that has been made for us by the Notification Server service
     /// </summary>
-    public class GarnoTor_ChallangeGenarator
+    public class ChallangeGenarator
         {
-        private const long FOUR_HARD_CODED_NUMBER = 242854337L;
-        private const long SECOND_HARD_CODED_NUMBER = 2147483647L;
+        private const long CHALLENGE_MULTIPLIER = 242854337L;
+        private const long CHALLENGE_MODULUS = 2147483647L;
 
         public static string CreateChallengeResponse(string ClientID, string ProductID, string ChallengeData)
             {
@@ -52,27 +52,25 @@ namespace MsnClient.NotificationServer
             for (int i = 0; i < (hexChall.Length - 1); i += 2) 
                 {
                 long temp = hexChall[i];
-                temp = temp * FOUR_HARD_CODED_NUMBER % SECOND_HARD_CODED_NUMBER + high;
-                temp = (key[0]*temp+key[1]) % SECOND_HARD_CODED_NUMBER;
-                high = (hexChall[i+1] + temp) % SECOND_HARD_CODED_NUMBER;
-                high = (key[2]*high + key[3]) % SECOND_HARD_CODED_NUMBER;
+                temp = temp * CHALLENGE_MULTIPLIER % CHALLENGE_MODULUS + high;
+                temp = (key[0]*temp+key[1]) % CHALLENGE_MODULUS;
+                high = (hexChall[i+1] + temp) % CHALLENGE_MODULUS;
+                high = (key[2]*high + key[3]) % CHALLENGE_MODULUS;
                 low = low + high+temp;
                 }
                 
-            high = (high + key[1]) % SECOND_HARD_CODED_NUMBER;
+            high = (high + key[1]) % CHALLENGE_MODULUS;
             keyHaxCalc = HexSwap(string.Format("{0:x8}", high));
             high = Convert.ToInt64("0x" + keyHaxCalc, 16);
 
-            low = (low + key[3]) % SECOND_HARD_CODED_NUMBER;
+            low = (low + key[3]) % CHALLENGE_MODULUS;
             keyHaxCalc = HexSwap(string.Format("{0:x8}", low));
             low = Convert.ToInt64("0x" + keyHaxCalc, 16);
 
             long key64 = (((high << 32)+low));
-            string returnResult = string.Empty;
-            returnResult = string.Format("{0:x16}",
+            return string.Format("{0:x16}",
                       (Convert.ToInt64(sHash.Substring(0, 16), 16) ^ key64)) +
                       string.Format("{0:x16}", (Convert.ToInt64(sHash.Substring(16, 16), 16) ^ key64));
-            return returnResult;
             }
 
         /// <summary>
@@ -112,7 +110,7 @@ namespace MsnClient.NotificationServer
         [STAThread()]
         private static void Main() 
             {
-            Console.Out.WriteLine(GarnoTor_ChallangeGenarator.CreateChallengeResponse("CFHUR$52U_{VIX5T","PROD0101{0RM?UBW","25112399212607327262"));
+            Console.Out.WriteLine(ChallangeGenarator.CreateChallengeResponse("CFHUR$52U_{VIX5T","PROD0101{0RM?UBW","25112399212607327262"));
             }
         }
     }

@@ -66,7 +66,7 @@ namespace MsnClient.NotificationServer
             Console.Out.WriteLine("seg" + MessageSegments.Length);
                         
                         SendMessage("QRY",PROD_ID + " 32\r\n" +
-                        GarnoTor_ChallangeGenarator.CreateChallengeResponse(CLIENT_ID, PROD_ID, MessageSegments[2]));
+                        ChallangeGenarator.CreateChallengeResponse(CLIENT_ID, PROD_ID, MessageSegments[2]));
                             break;
                     case "QRY": 
                         SendMessage("PNG\r\n");

@@ -1,5 +1,3 @@
-//GarnoTor_Connection.cs
-
 using System;
 using System.IO;
 using System.Net;
