@@ -73,7 +73,7 @@ namespace MsnClient
 
             this.FSkinWebBrowser.BeforeNavigate2 +=new AxSHDocVw.DWebBrowserEvents2_BeforeNavigate2EventHandler(FSkinWebBrowser_BeforeNavigate2);
 
-            string AppPath = Application.StartupPath.ToString().Trim();
+            string AppPath = Application.StartupPath.Trim();
             Uri fSkinPath = new Uri(AppPath + ConfigurationSettings.AppSettings.Get("ChatWindow") + "?Details=Connected,",true);
 
             this.FSkinWebBrowser.Navigate(fSkinPath.LocalPath , ref nil, ref nil,ref nil,ref nil);
@@ -192,7 +192,7 @@ namespace MsnClient
 
         void IDocHostUIHandler.GetHostInfo(ref MsHtmHstInterop._DOCHOSTUIINFO pInfo)
         {
-            pInfo.dwFlags |= 4u | 8u; // No 3D border, no scroll bars
+            pInfo.dwFlags |= (uint)(_DOCHOSTUIFLAG.DOCHOSTUIFLAG_NO3DBORDER | _DOCHOSTUIFLAG.DOCHOSTUIFLAG_SCROLL_NO);
         }
 
         void IDocHostUIHandler.GetOptionKeyPath(out string pchKey, uint dw)
@@ -312,11 +312,7 @@ namespace MsnClient
         {
             try
             {
-                OnMessageRecieve d = new OnMessageRecieve(this.DoOnMessageRecieve);
-                object[] Params = new object[1];
-                Params[0] = Message;
-
-                this.BeginInvoke(d , Params);
+                this.BeginInvoke(new OnMessageRecieve(this.DoOnMessageRecieve), new object[] { Message });
             }
             catch (Exception e)
             {

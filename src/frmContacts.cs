@@ -35,7 +35,7 @@ namespace MsnClient
 		private System.Windows.Forms.ContextMenu mnuStatus;
 		private System.Windows.Forms.LinkLabel lnkOnlineStatus;
 		private System.Windows.Forms.Timer tmrDisconnectTimer;
-		private System.Windows.Forms.MenuItem nmuOnline;
+		private System.Windows.Forms.MenuItem mnuOnline;
 		private System.Windows.Forms.MenuItem mnuBusy;
 		private System.Windows.Forms.MenuItem mnuHidden;
 		private System.Windows.Forms.MenuItem mnuPhone;
@@ -48,7 +48,7 @@ namespace MsnClient
 		private NotificationServerConnection FNS = new NotificationServerConnection();
 		private frmProxyConfiguration FProxyConfiguration = new frmProxyConfiguration();
 		private bool FSendInitialStatusCode = false;
-		private string FAppSkin_FappSkin_MainWindowBeforeConnectingToMSN;
+		private string FappSkin_MainWindowBeforeConnectingToMSN;
 		private string FappSkin_MainWindowAfterConnectingToMSN;
 		private System.Windows.Forms.ContextMenu mnuChatMenu;
 		private System.Windows.Forms.MenuItem menuItem2;
@@ -59,7 +59,7 @@ namespace MsnClient
 			InitializeComponent();
 			try
 			{
-				this.FAppSkin_FappSkin_MainWindowBeforeConnectingToMSN = System.Configuration.ConfigurationSettings.AppSettings.Get("MainWindowBeforeConnectingToMSN");
+				this.FappSkin_MainWindowBeforeConnectingToMSN = System.Configuration.ConfigurationSettings.AppSettings.Get("MainWindowBeforeConnectingToMSN");
 				this.FappSkin_MainWindowAfterConnectingToMSN = System.Configuration.ConfigurationSettings.AppSettings.Get("MainWindowAfterConnectingToMSN");
 				this.FappSkin_MainWindowWhileConnectingToMSN = System.Configuration.ConfigurationSettings.AppSettings.Get("MainWindowWhileConnectingToMSN");
 			}
@@ -79,10 +79,10 @@ namespace MsnClient
 			this.FSkinWebBrowser.Silent = false;
 			object None = null;
 			this.FSkinWebBrowser.Navigate("about:blank",ref None,ref None,ref None,ref None) ;
-			MsHtmHstInterop.ICustomDoc IDoctInHTmLCanvas = (MsHtmHstInterop.ICustomDoc)this.FSkinWebBrowser.Document ;
-			IDoctInHTmLCanvas.SetUIHandler(this);
+			MsHtmHstInterop.ICustomDoc Doc = (MsHtmHstInterop.ICustomDoc)this.FSkinWebBrowser.Document ;
+			Doc.SetUIHandler(this);
 			this.FSkinWebBrowser.BeforeNavigate2 += new AxSHDocVw.DWebBrowserEvents2_BeforeNavigate2EventHandler(FSkinWebBrowser_BeforeNavigate2);
-			this.NavagateTo(this.FAppSkin_FappSkin_MainWindowBeforeConnectingToMSN);
+			this.NavagateTo(this.FappSkin_MainWindowBeforeConnectingToMSN);
 		}
 
 		#region "IDocHostUIHandler"
@@ -104,7 +104,7 @@ namespace MsnClient
 
 		void MsHtmHstInterop.IDocHostUIHandler.GetHostInfo(ref MsHtmHstInterop._DOCHOSTUIINFO pInfo)
 		{
-			pInfo.dwFlags |= (0x4 + 0x8); // No 3D border // No scroll bars
+			pInfo.dwFlags |= (uint)(MsHtmHstInterop._DOCHOSTUIFLAG.DOCHOSTUIFLAG_NO3DBORDER | MsHtmHstInterop._DOCHOSTUIFLAG.DOCHOSTUIFLAG_SCROLL_NO);
 		}
 
 		void MsHtmHstInterop.IDocHostUIHandler.GetOptionKeyPath(out string pchKey, uint dw)
@@ -208,7 +208,7 @@ namespace MsnClient
 			this.txtPassword = new System.Windows.Forms.TextBox();
 			this.btnConnect = new System.Windows.Forms.Button();
 			this.mnuStatus = new System.Windows.Forms.ContextMenu();
-			this.nmuOnline = new System.Windows.Forms.MenuItem();
+			this.mnuOnline = new System.Windows.Forms.MenuItem();
 			this.mnuBusy = new System.Windows.Forms.MenuItem();
 			this.mnuHidden = new System.Windows.Forms.MenuItem();
 			this.mnuPhone = new System.Windows.Forms.MenuItem();
@@ -358,7 +358,7 @@ namespace MsnClient
 			// mnuStatus
 			// 
 			this.mnuStatus.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
-																					  this.nmuOnline,
+																					  this.mnuOnline,
 																					  this.mnuBusy,
 																					  this.mnuHidden,
 																					  this.mnuPhone,
@@ -367,11 +367,11 @@ namespace MsnClient
 																					  this.mnuIdle});
 			this.mnuStatus.Popup += new System.EventHandler(this.mnuStatus_Popup);
 			// 
-			// nmuOnline
+			// mnuOnline
 			// 
-			this.nmuOnline.Index = 0;
-			this.nmuOnline.Text = "Online";
-			this.nmuOnline.Click += new System.EventHandler(this.nmuOnline_Click);
+			this.mnuOnline.Index = 0;
+			this.mnuOnline.Text = "Online";
+			this.mnuOnline.Click += new System.EventHandler(this.mnuOnline_Click);
 			// 
 			// mnuBusy
 			// 
@@ -534,7 +534,7 @@ namespace MsnClient
 			int ImageKey = LoadImagesFromDisk(user);
 			MsnTreeNode msnContact = new MsnTreeNode(user, ImageKey);
 			TreeNode parentNode = GetParentNode(user);
-			bool expandVar = parentNode.Nodes.Count <= 0;
+			bool bNewGroup = parentNode.Nodes.Count <= 0;
 			parentNode.Nodes.Add(msnContact);
 			for (int rootCounter = 0; rootCounter < trvContacts.Nodes.Count; rootCounter++)
 			{
@@ -558,7 +558,7 @@ namespace MsnClient
 					}
 				}
 			}
-			if (expandVar)
+			if (bNewGroup)
 			{
 				if (user.OnlineState == "FLN")
 				{
@@ -726,7 +726,7 @@ namespace MsnClient
 		private void NavagateTo(string URL)
 		{
 			object dummyObject = null;
-			string StartupURL = Application.StartupPath.ToString().Trim();
+			string StartupURL = Application.StartupPath.Trim();
 			Uri pageToLoad = new Uri( StartupURL + URL, true);
 			this.FSkinWebBrowser.Navigate(pageToLoad.LocalPath, ref dummyObject, ref dummyObject, ref dummyObject, ref dummyObject);			
 		}
@@ -822,7 +822,7 @@ namespace MsnClient
 			txtPassword.Visible = true;
 			lnkOnlineStatus.Visible = true;
 			btnConnect.Visible = true;
-			NavagateTo(FAppSkin_FappSkin_MainWindowBeforeConnectingToMSN);
+			NavagateTo(FappSkin_MainWindowBeforeConnectingToMSN);
 		}
  
 		[STAThread]
@@ -841,7 +841,7 @@ namespace MsnClient
 
 		}
 		private string FStatusToChange = "NLN";
-		private void nmuOnline_Click(object sender, System.EventArgs e)
+		private void mnuOnline_Click(object sender, System.EventArgs e)
 		{
 			FStatusToChange = "NLN";
 			this.lnkOnlineStatus.Text = ((sender as MenuItem).Text);

@@ -65,7 +65,7 @@ namespace MsnClient
             }
         }
 
-        private const string PROXT_SETUP_FILENAME="ProxySetup.xml"; 
+        private const string PROXY_SETUP_FILENAME="ProxySetup.xml"; 
         private System.Windows.Forms.TextBox txtHTTPServer;
         private System.Windows.Forms.TextBox txtHttpPort;
         private System.Windows.Forms.TextBox txtPassword;
@@ -97,7 +97,7 @@ namespace MsnClient
             
 
             object URLFlags = null;
-            String HtmlFilesLocation = System.Windows.Forms.Application.StartupPath.ToString().Trim() ;
+            String HtmlFilesLocation = System.Windows.Forms.Application.StartupPath.Trim() ;
             Uri h = new Uri(HtmlFilesLocation + System.Configuration.ConfigurationSettings.AppSettings.Get("ProxyWindow") , true);
             
 
@@ -171,7 +171,7 @@ namespace MsnClient
             this.cmbTcpSetup.Name = "cmbTcpSetup";
             this.cmbTcpSetup.Size = new System.Drawing.Size(296, 21);
             this.cmbTcpSetup.TabIndex = 23;
-            this.cmbTcpSetup.SelectedIndexChanged += new System.EventHandler(this.cmbHTTPSetup_SelectedIndexChanged);
+            this.cmbTcpSetup.SelectedIndexChanged += new System.EventHandler(this.cmbTcpSetup_SelectedIndexChanged);
             // 
             // txtHTTPServer
             // 
@@ -227,7 +227,7 @@ namespace MsnClient
             this.cmbHTTPSetup.Name = "cmbHTTPSetup";
             this.cmbHTTPSetup.Size = new System.Drawing.Size(296, 21);
             this.cmbHTTPSetup.TabIndex = 31;
-            this.cmbHTTPSetup.SelectedIndexChanged += new System.EventHandler(this.cmbTcpSetup_SelectedIndexChanged);
+            this.cmbHTTPSetup.SelectedIndexChanged += new System.EventHandler(this.cmbHTTPSetup_SelectedIndexChanged);
             // 
             // txtUser
             // 
@@ -368,7 +368,7 @@ namespace MsnClient
           {
           }
 
-          private void cmbHTTPSetup_SelectedIndexChanged(object sender, System.EventArgs e)
+          private void cmbTcpSetup_SelectedIndexChanged(object sender, System.EventArgs e)
           {
               //direct connection
               if (cmbTcpSetup.SelectedIndex ==0 )
@@ -400,7 +400,7 @@ namespace MsnClient
               }
           }
 
-          private void cmbTcpSetup_SelectedIndexChanged(object sender, System.EventArgs e)
+          private void cmbHTTPSetup_SelectedIndexChanged(object sender, System.EventArgs e)
           {
               //direct connection
               if (cmbHTTPSetup.SelectedIndex ==0 )
@@ -421,7 +421,7 @@ namespace MsnClient
               try
               {
                   ProxyData pdd=new frmProxyConfiguration.ProxyData(txtSocksProxy , txtSocksPort , txtUser, txtPassword , txtHttpPort , txtHTTPServer , chkAuth , cmbTcpSetup , cmbHTTPSetup);
-                  Stream str = File.Create(PROXT_SETUP_FILENAME);                  
+                  Stream str = File.Create(PROXY_SETUP_FILENAME);                  
                   SoapFormatter s = new SoapFormatter();                
                   s.Serialize(str , pdd);
                   str.Close();
@@ -440,9 +440,9 @@ namespace MsnClient
 
             try
             {
-                if (File.Exists(PROXT_SETUP_FILENAME)==true)
+                if (File.Exists(PROXY_SETUP_FILENAME)==true)
                 { 
-                   using (FileStream stream = new FileStream(PROXT_SETUP_FILENAME,FileMode.Open))
+                   using (FileStream stream = new FileStream(PROXY_SETUP_FILENAME,FileMode.Open))
                    {
                        SoapFormatter q=new SoapFormatter();
                        q.Binder = new ProxyDataBinder();
@@ -520,14 +520,12 @@ namespace MsnClient
                     }
                     catch{}
                 }
-                ProxyConnection p=new ProxyConnection(txtSocksProxy.Text , iSocketsProxyPort , StsProxyType , txtHTTPServer.Text , iHttpPort , txtUser.Text , txtPassword.Text);
-                return p;     
+                return new ProxyConnection(txtSocksProxy.Text , iSocketsProxyPort , StsProxyType , txtHTTPServer.Text , iHttpPort , txtUser.Text , txtPassword.Text);
             }
             catch(Exception x)
             {
                  Console.Out.WriteLine("frmProxyConfiguration.cs {public ProxyConnection getProxyDetails()} " + "With message :" + x.Message);
-                ProxyConnection p=new ProxyConnection();
-                return p;          
+                return new ProxyConnection();
             }
 
           }
