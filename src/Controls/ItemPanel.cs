@@ -53,8 +53,8 @@ namespace MsnClient.Controls
 			lblUserName.Parent = this;
 			lblUserName.ForeColor = Color.SlateBlue;			
 			lblUserName.Text = CurrentUser.DisplayName_F;
-			lblUserName.Click += new EventHandler(this.lnkUserName_Click);
-			lblUserName.DoubleClick += new EventHandler(this.lnkUserName_DoubleClick);
+			lblUserName.Click += new EventHandler(this.lblUserName_Click);
+			lblUserName.DoubleClick += new EventHandler(this.lblUserName_DoubleClick);
 			lblUserName.MouseEnter += new EventHandler(this.lblUserName_MouseEnter);
 			lblUserName.MouseLeave += new EventHandler(this.lblUserName_MouseLeave);
 
@@ -84,12 +84,12 @@ namespace MsnClient.Controls
 
 
 		}
-		private void lnkUserName_Click(object sender, EventArgs e)
+		private void lblUserName_Click(object sender, EventArgs e)
 		{
 			
 		}
 
-		private void lnkUserName_DoubleClick(object sender, EventArgs e)
+		private void lblUserName_DoubleClick(object sender, EventArgs e)
 		{
 			MessageBox.Show("hellp");
 		}
