@@ -1,7 +1,7 @@
 namespace MsnClient.NotificationServer
 {
 	/// <summary>
-	/// Summary description for MsnClientUser.
+	/// Summary description for MsnUser.
 	/// </summary>
 	public class MsnUser
 	{

@@ -93,7 +93,7 @@ namespace MsnClient.NotificationServer
                     switch (sParts[0].ToUpper())
                     {
                         case "F":
-                            User.DisplayName_F = uuDecode(sParts[1].Trim());
+                            User.DisplayName_F = urlDecode(sParts[1].Trim());
                             break;
                         case "N":
                             User.EmailAddress_N = sParts[1];
@@ -144,13 +144,13 @@ namespace MsnClient.NotificationServer
             {
                 MsnUser User = (MsnUser)FUsers[MessageSegments[3]];
                 User.OnlineState = MessageSegments[2];
-                User.DisplayName_F = uuDecode(MessageSegments[4]);
+                User.DisplayName_F = urlDecode(MessageSegments[4]);
                 if (MessageSegments.Length > 5)
                     User.ClientID = MessageSegments[5];
 
                 if (MessageSegments.Length > 6)
                 {
-                    User.MSNObject = uuDecode(MessageSegments[6]);
+                    User.MSNObject = urlDecode(MessageSegments[6]);
                 }
                 FUsers[MessageSegments[3]] = User;
                 SendContact(User);
@@ -167,12 +167,12 @@ namespace MsnClient.NotificationServer
             {
                 MsnUser User = (MsnUser)FUsers[MessageSegments[2]];
                 User.OnlineState = MessageSegments[1];
-                User.DisplayName_F = uuDecode(MessageSegments[3]);
+                User.DisplayName_F = urlDecode(MessageSegments[3]);
                 if (MessageSegments.Length > 4)
                     User.ClientID = MessageSegments[4];
                 if (MessageSegments.Length > 5)
                 {
-                    User.MSNObject = uuDecode(MessageSegments[5]);
+                    User.MSNObject = urlDecode(MessageSegments[5]);
 
                 }
                 FUsers[MessageSegments[2]] = User;

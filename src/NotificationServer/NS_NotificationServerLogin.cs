@@ -117,7 +117,7 @@ namespace MsnClient.NotificationServer
                     case "PRP": 
                         if (MessageSegments[1] == "MFN")
                         {
-                            FME.DisplayName_F = uuDecode(MessageSegments[2]);
+                            FME.DisplayName_F = urlDecode(MessageSegments[2]);
                         }
                         break;
                     case "CHG": 
@@ -216,7 +216,7 @@ namespace MsnClient.NotificationServer
             {
                 HttpWebRequest webreq = FProxy.CreateWebRequest(FNexusUrl);
                 HttpWebResponse webrsp = (HttpWebResponse)webreq.GetResponse();
-                if ((int)webrsp.StatusCode == 200)
+                if (webrsp.StatusCode == HttpStatusCode.OK)
                 {
                     FPassportURLS = new Hashtable();
                     string[] sURLS = webrsp.Headers["PassportURLs"].Split(',');
@@ -242,7 +242,7 @@ namespace MsnClient.NotificationServer
                 if (MessageSegments[2] == "TWN" && MessageSegments[3] == "S")
                 {
                     GetNexusUrls();
-                    string sTicket = (FPassportURLS == null) ? "" : GetTickets(FUserName, FPassword, MessageSegments[4], "https://" + (string)FPassportURLS["DALogin"]);
+                    string sTicket = (FPassportURLS == null) ? "" : GetTickets(FUserName, FPassword, MessageSegments[4], "https://" + FPassportURLS["DALogin"]);
                     if (sTicket == "")
                     {
                         Disconnect();
@@ -275,10 +275,10 @@ namespace MsnClient.NotificationServer
                 httpReq.Headers.Add("Authorization", "Passport1.4 OrgVerb=GET,OrgURL=http%3A%2F%2Fmessenger%2Emsn%2Ecom,sign-in=" + Uri.EscapeDataString(User) + ",pwd=" + Uri.EscapeDataString(Password) + "," + Ticket);
 
                 HttpWebResponse httpRsp = (HttpWebResponse)httpReq.GetResponse();
-                int iStatusCode = (int)httpRsp.StatusCode;
+                HttpStatusCode StatusCode = httpRsp.StatusCode;
                 WebHeaderCollection aHeaders = httpRsp.Headers;
                 httpRsp.Close();
-                if (iStatusCode == 200 | iStatusCode == 302)
+                if (StatusCode == HttpStatusCode.OK | StatusCode == HttpStatusCode.Found)
                 {
                     string sStatus = Regex.Match(aHeaders["Authentication-Info"], @"da-status=\w+,").Value;
                     if (sStatus == "da-status=success,")

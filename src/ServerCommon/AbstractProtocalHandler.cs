@@ -109,7 +109,7 @@ namespace MsnClient.ServerCommon
 
 		#region Helper Functions
 
-		public string uuDecode( string sEncoded )
+		public string urlDecode( string sEncoded )
 		{
 
 			String Out = Regex.Replace( sEncoded, "%[a-fA-F0-9]{2}" , new MatchEvaluator(UnescapeText)  );
