@@ -20,13 +20,13 @@ namespace MsnClient.NotificationServer
             string sHashInput = ChallengeData + ClientID;
             string sHash = CreateMD5HexString(sHashInput);
           
-            string keyHaxCalc = sHash;
+            string keyHexCalc = sHash;
             
             for (int i = 0; i < key.Length; i++) 
                 {
-                key[i] = Convert.ToInt32("0x" + HexSwap(keyHaxCalc.Substring(0, 8)),16);
+                key[i] = Convert.ToInt32("0x" + HexSwap(keyHexCalc.Substring(0, 8)),16);
                 key[i] = key[i] & 0x7fffffff;
-                keyHaxCalc = keyHaxCalc.Remove(0, 8);
+                keyHexCalc = keyHexCalc.Remove(0, 8);
                 }
 
             string hexChallStr = ChallengeData + ProductID;
@@ -35,15 +35,15 @@ namespace MsnClient.NotificationServer
 
             for(int i=0;i<hexChall.Length;i++)  
                 {
-                string sDumpit = hexChallStr.Substring(i * 4, 4);
-                string sDumped = "";
-                foreach(char r in sDumpit)
+                string sChunk = hexChallStr.Substring(i * 4, 4);
+                string sChunkHex = "";
+                foreach(char r in sChunk)
                     {
-                    sDumped += string.Format("{0:x}", (int)r);
+                    sChunkHex += string.Format("{0:x}", (int)r);
                     }
                         
-                sDumped = HexSwap(sDumped);
-                hexChall[i] = Convert.ToInt32("0x" + sDumped,16);
+                sChunkHex = HexSwap(sChunkHex);
+                hexChall[i] = Convert.ToInt32("0x" + sChunkHex,16);
                 }
 
             long high = 0;
@@ -60,12 +60,12 @@ namespace MsnClient.NotificationServer
                 }
                 
             high = (high + key[1]) % CHALLENGE_MODULUS;
-            keyHaxCalc = HexSwap(string.Format("{0:x8}", high));
-            high = Convert.ToInt64("0x" + keyHaxCalc, 16);
+            keyHexCalc = HexSwap(string.Format("{0:x8}", high));
+            high = Convert.ToInt64("0x" + keyHexCalc, 16);
 
             low = (low + key[3]) % CHALLENGE_MODULUS;
-            keyHaxCalc = HexSwap(string.Format("{0:x8}", low));
-            low = Convert.ToInt64("0x" + keyHaxCalc, 16);
+            keyHexCalc = HexSwap(string.Format("{0:x8}", low));
+            low = Convert.ToInt64("0x" + keyHexCalc, 16);
 
             long key64 = (((high << 32)+low));
             return string.Format("{0:x16}",

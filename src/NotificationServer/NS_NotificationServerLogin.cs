@@ -285,9 +285,9 @@ namespace MsnClient.NotificationServer
                     {
                         string sToken = aHeaders["Authentication-Info"];
 
-                        string sHFSM = Regex.Match(sToken, "'t=[\\W\\w]+'").Value;
+                        string sQuotedTicket = Regex.Match(sToken, "'t=[\\W\\w]+'").Value;
 
-                        return sHFSM.Substring(1, sHFSM.Length - 2);
+                        return sQuotedTicket.Substring(1, sQuotedTicket.Length - 2);
                     }
                     else if (sStatus == "da-status=redir,")
                     {
